@@ -723,6 +723,7 @@ namespace TeldaRix
                this.Close();
                return;
             }
+            InitNotifyIcon();
 
             
              UI_TxtBox_Version.Text=ProductVersion;
