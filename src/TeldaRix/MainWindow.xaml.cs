@@ -89,9 +89,18 @@ namespace TeldaRix
                 isSvcAvailable         = false;
                 m_isInitRuntimeEnvironment   = false;
                 m_isUiChangedNotificationStop    = true;
+                m_isProcBeldaBexEnableThreadStop = true;
                 if(waitKernalUIChangedEvent != null)
                 {
                     waitKernalUIChangedEvent.Set();
+                }
+                if(procBeldaBexBiosEnableEvent != null)
+                {
+                    procBeldaBexBiosEnableEvent.Set();
+                }
+                if(procPINcodeEvent != null)
+                {
+                    procPINcodeEvent.Set();
                 }
 
                UI_btn_DBG_InInitRuntime.Content = "Init Runtime";
