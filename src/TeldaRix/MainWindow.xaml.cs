@@ -244,21 +244,18 @@ namespace TeldaRix
                 }
                 if(true == blRet)
                 {
-                    if(true == blRet)
+                    if(true == m_isUiChangedNotificationStop)
                     {
-                        if(true == m_isUiChangedNotificationStop)
-                        {
-                            break;
-                        }
-                        MessageBoxResult msgBoxRes = MessageBox.Show("Restart your pc to enable Dash function!!!", "BeldaBexClient", MessageBoxButton.YesNo);
-                        if(MessageBoxResult.Yes == msgBoxRes)
-                        {
-                            pipeProxy.SvcSetReboot2GetBIOSCertification();
-                        }
-                        else
-                        {
-                            //Do nothing
-                        }
+                        break;
+                    }
+                    MessageBoxResult msgBoxRes = MessageBox.Show("Restart your pc to enable Dash function!!!", "BeldaBexClient", MessageBoxButton.YesNo);
+                    if(MessageBoxResult.Yes == msgBoxRes)
+                    {
+                        pipeProxy.SvcSetReboot2GetBIOSCertification();
+                    }
+                    else
+                    {
+                        //Do nothing
                     }
                 }
             }
@@ -302,12 +299,9 @@ namespace TeldaRix
                 }
                 if(true == blRet)
                 {
-                    if(true == blRet)
-                    {
-                        uint pinCode = 0;
-                        pipeProxy.SvcGetDashPinCode(ref pinCode);
-                        MessageBox.Show("PinCode : "+pinCode.ToString().PadLeft(6, '0'));
-                    }
+                    uint pinCode = 0;
+                    pipeProxy.SvcGetDashPinCode(ref pinCode);
+                    MessageBox.Show("PinCode : "+pinCode.ToString().PadLeft(6, '0'));
                 }
             }
         }
@@ -352,60 +346,57 @@ namespace TeldaRix
                 }
                 if(true == blRet)
                 {
-                    if(true == blRet)
+                    if(true == m_isUiChangedNotificationStop)
                     {
-                        if(true == m_isUiChangedNotificationStop)
-                        {
-                            break;
-                        }
+                        break;
+                    }
 
-                        this.Dispatcher.Invoke((Action)(() =>
-                        {
-                            UI_Img_DashStatus.Source = new BitmapImage(new Uri("image/dashSwitch-icon_off.png", UriKind.Relative));
-                            UI_CBbox_AdapterList.Items.Clear();
+                    this.Dispatcher.Invoke((Action)(() =>
+                    {
+                        UI_Img_DashStatus.Source = new BitmapImage(new Uri("image/dashSwitch-icon_off.png", UriKind.Relative));
+                        UI_CBbox_AdapterList.Items.Clear();
 
-                            StringBuilder strEthConnectionName = new StringBuilder(260);
-                            if(0 == pipeProxy.SvcGetDashAdapterConnectionName(ref strEthConnectionName) && 
-                                false == string.IsNullOrEmpty(strEthConnectionName.ToString()))
+                        StringBuilder strEthConnectionName = new StringBuilder(260);
+                        if(0 == pipeProxy.SvcGetDashAdapterConnectionName(ref strEthConnectionName) && 
+                            false == string.IsNullOrEmpty(strEthConnectionName.ToString()))
+                        {
+                            UI_CBbox_AdapterList.Items.Add(strEthConnectionName);
+                            UI_CBbox_AdapterList.SelectedIndex=0;
+
+                            StringBuilder strVersion = new StringBuilder(260);
+                            if(0 == pipeProxy.SvcGetDashFWVersion(ref strVersion, 260))
                             {
-                                UI_CBbox_AdapterList.Items.Add(strEthConnectionName);
-                                UI_CBbox_AdapterList.SelectedIndex=0;
-
-                                StringBuilder strVersion = new StringBuilder(260);
-                                if(0 == pipeProxy.SvcGetDashFWVersion(ref strVersion, 260))
+                                if(false == IsDashDisableByErrCode(unErrCode))
                                 {
-                                    if(false == IsDashDisableByErrCode(unErrCode))
-                                    {
-                                        UI_txt_DashStatus.Text = "FW Version";
-                                        UI_txt_FwVersion.Text = strVersion.ToString();
-                                    }
-                                    else
-                                    {
-                                    }
+                                    UI_txt_DashStatus.Text = "FW Version";
+                                    UI_txt_FwVersion.Text = strVersion.ToString();
                                 }
                                 else
                                 {
-                                    UI_txt_FwVersion.Text = "Cannot Read Firmware";
                                 }
-
-                                byte ucEnable=0;
-                                pipeProxy.SvcGetDashStatus(ref ucEnable);
-                                if(1 == ucEnable)
-                                {
-                                    UI_Img_DashStatus.Source = new BitmapImage(new Uri("image/dashSwitch-icon_on.png", UriKind.Relative));
-                                }
-                                else
-                                {
-                                    UI_Img_DashStatus.Source = new BitmapImage(new Uri("image/dashSwitch-icon_off.png", UriKind.Relative));
-                                }
-                                UIControlChange(UICTRL.ENABLE);
                             }
                             else
                             {
-                                UIControlChange(UICTRL.SVC_NO_ADAPTER);
+                                UI_txt_FwVersion.Text = "Cannot Read Firmware";
                             }
-                        }), null);
-                    }
+
+                            byte ucEnable=0;
+                            pipeProxy.SvcGetDashStatus(ref ucEnable);
+                            if(1 == ucEnable)
+                            {
+                                UI_Img_DashStatus.Source = new BitmapImage(new Uri("image/dashSwitch-icon_on.png", UriKind.Relative));
+                            }
+                            else
+                            {
+                                UI_Img_DashStatus.Source = new BitmapImage(new Uri("image/dashSwitch-icon_off.png", UriKind.Relative));
+                            }
+                            UIControlChange(UICTRL.ENABLE);
+                        }
+                        else
+                        {
+                            UIControlChange(UICTRL.SVC_NO_ADAPTER);
+                        }
+                    }), null);
                 }
             }
         }
