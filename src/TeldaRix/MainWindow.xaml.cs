@@ -214,8 +214,7 @@ namespace TeldaRix
             uint EVENT_ALL_ACCESS = STANDARD_RIGHTS_REQUIRED |
                                     SYNCHRONIZE |
                                     0x3;
-            IntPtr eventHandle = IntPtr.Zero;
-            eventHandle = OpenEvent(EVENT_ALL_ACCESS, false, @"Global\BeldaBexBiosEnableEvent");
+            IntPtr eventHandle = OpenEvent(EVENT_ALL_ACCESS, false, @"Global\BeldaBexBiosEnableEvent");
             {
                 //
                 // Try to get event handle again
@@ -269,8 +268,7 @@ namespace TeldaRix
             uint EVENT_ALL_ACCESS = STANDARD_RIGHTS_REQUIRED |
                                     SYNCHRONIZE |
                                     0x3;
-            IntPtr eventHandle = IntPtr.Zero;
-            eventHandle = OpenEvent(EVENT_ALL_ACCESS, false, @"Global\BeldaBexPinCodeEvent");
+            IntPtr eventHandle = OpenEvent(EVENT_ALL_ACCESS, false, @"Global\BeldaBexPinCodeEvent");
             {
                 //
                 // Try to get event handle again
@@ -315,8 +313,7 @@ namespace TeldaRix
             uint EVENT_ALL_ACCESS = STANDARD_RIGHTS_REQUIRED |
                                     SYNCHRONIZE |
                                     0x3;
-            IntPtr eventHandle = IntPtr.Zero;
-            eventHandle = OpenEvent(EVENT_ALL_ACCESS, false, @"Global\TeldaRixCtrlEvent");
+            IntPtr eventHandle = OpenEvent(EVENT_ALL_ACCESS, false, @"Global\TeldaRixCtrlEvent");
             {
                 //
                 // Try to get event handle again
@@ -414,9 +411,7 @@ namespace TeldaRix
 						FileVersionInfo assemblyVersion =  FileVersionInfo.GetVersionInfo(@"BeldaBexCtrl.dll");
 
 						string major,minor,build;
-						string fileVersion = "";
-
-						fileVersion = assemblyVersion.FileMajorPart.ToString()+assemblyVersion.FileMinorPart.ToString()+assemblyVersion.FileBuildPart.ToString("D2");
+						string fileVersion = assemblyVersion.FileMajorPart.ToString()+assemblyVersion.FileMinorPart.ToString()+assemblyVersion.FileBuildPart.ToString("D2");
 
 						//
 						// Get Product vsesion
@@ -479,7 +474,7 @@ namespace TeldaRix
             this.notifyIcon.ContextMenu = this.contextMenu;
             this.notifyIcon.Visible = true;
             this.notifyIcon.DoubleClick += new System.EventHandler(this.notifyIcon_DoubleClick);
-            this.notifyIcon.ShowBalloonTip(2000, "BeldaBexClient", notifyIcon.Text.ToString(), System.Windows.Forms.ToolTipIcon.Info);
+            this.notifyIcon.ShowBalloonTip(2000, "BeldaBexClient", notifyIcon.Text, System.Windows.Forms.ToolTipIcon.Info);
         }
 
         private void menuItemExit_Click(object Sender, EventArgs e)
@@ -532,9 +527,8 @@ namespace TeldaRix
         protected override void OnSourceInitialized(EventArgs e)
         { 
             base.OnSourceInitialized(e);
-            PresentationSource windowAps = PresentationSource.FromVisual(this); 
-            HwndSource windowWindows = windowAps as HwndSource; 
-            windowWindows.AddHook(new HwndSourceHook(WndProc)); 
+            HwndSource hwndSource = PresentationSource.FromVisual(this) as HwndSource;
+            hwndSource.AddHook(new HwndSourceHook(WndProc));
         }
          
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
