@@ -236,7 +236,7 @@ namespace TeldaRix
             procBeldaBexBiosEnableEvent.Handle = eventHandle;
             while(false == m_isProcBeldaBexEnableThreadStop)
             {
-                bool blRet = procBeldaBexBiosEnableEvent.WaitOne(-1);
+                bool blRet = procBeldaBexBiosEnableEvent.WaitOne(Timeout.Infinite);
                 if(true == m_isProcBeldaBexEnableThreadStop)
                 {
                     break;
@@ -290,7 +290,7 @@ namespace TeldaRix
             procPINcodeEvent.Handle = eventHandle;
             while(false == m_isProcBeldaBexEnableThreadStop)
             {
-                bool blRet = procPINcodeEvent.WaitOne(-1);
+                bool blRet = procPINcodeEvent.WaitOne(Timeout.Infinite);
                 if(true == m_isProcBeldaBexEnableThreadStop)
                 {
                     break;
@@ -336,7 +336,7 @@ namespace TeldaRix
             waitKernalUIChangedEvent.Handle = eventHandle;
             while(false == m_isUiChangedNotificationStop)
             {
-                bool blRet = waitKernalUIChangedEvent.WaitOne(-1);
+                bool blRet = waitKernalUIChangedEvent.WaitOne(Timeout.Infinite);
                 if(true == m_isUiChangedNotificationStop)
                 {
                     break;
